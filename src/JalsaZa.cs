@@ -4,6 +4,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Collections.Concurrent;
+using System.Diagnostics;
 using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
@@ -347,4 +348,368 @@ internal sealed class UpdateManifest
 }
 
 internal sealed record UpdateInfo(Version Version, Uri DownloadUri, string Sha256, string ReleaseNotes, bool Mandatory);
+
+public partial class App : Application
+{
+    protected override async void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        DispatcherUnhandledException += (_, args) => CrashLogger.Exception("Dispatcher", args.Exception);
+        AppDomain.CurrentDomain.UnhandledException += (_, args) =>
+        {
+            if (args.ExceptionObject is Exception exception)
+                CrashLogger.Exception("AppDomain", exception);
+        };
+        TaskScheduler.UnobservedTaskException += (_, args) => CrashLogger.Exception("Task", args.Exception);
+
+        var splash = new SplashWindow();
+        splash.SetSchoolName(AppStateStore.Load().SchoolName);
+        splash.SetSchoolLogo(SchoolBrandingStore.LoadSavedLogo());
+        splash.Show();
+
+        try
+        {
+            var window = new MainWindow();
+            void FollowBranding()
+            {
+                splash.SetSchoolName(window.CurrentSchoolName);
+                splash.SetSchoolLogo(window.CurrentSchoolLogo);
+            }
+            window.SchoolBrandingChanged += FollowBranding;
+
+            // WebView2 finishes EnsureCoreWebView2Async only once its window has a handle, so the
+            // hidden main window gets one while the splash stays in front.
+            new WindowInteropHelper(window).EnsureHandle();
+            splash.SetStatus("Connecting", "Opening your school portal...");
+            await window.InitializeAsync(StartupResolver.Resolve(e.Args));
+            window.SchoolBrandingChanged -= FollowBranding;
+
+            splash.SetStatus("Ready");
+            MainWindow = window;
+            window.Show();
+            ShutdownMode = ShutdownMode.OnMainWindowClose;
+            await splash.CloseAnimatedAsync();
+            window.StartBackgroundServices();
+        }
+        catch (Exception exception)
+        {
+            CrashLogger.Exception("Startup", exception);
+            MessageBox.Show(
+                "ELRORO could not start. Make sure the Microsoft Edge WebView2 Runtime is installed.\n\n" + exception.Message,
+                "ELRORO",
+                MessageBoxButton.OK,
+                MessageBoxImage.Error);
+            Shutdown();
+        }
+    }
+}
+
+internal static class AppInfo
+{
+    public static readonly string ProductVersion = typeof(AppInfo).Assembly.GetName().Version?.ToString(3) ?? "1.0.0";
+}
+
+internal static class AppPaths
+{
+    private static readonly string Root = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "ELRORO");
+    public static readonly string WebViewProfile = Path.Combine(Root, "WebView2");
+    public static readonly string UpdatesFolder = Path.Combine(Root, "Updates");
+    public static readonly string SchoolLogoFile = Path.Combine(Root, "school-logo.img");
+    public static readonly string StateFile = Path.Combine(Root, "state.json");
+    public static readonly string CookieVaultFile = Path.Combine(Root, "cookies.bin");
+    public static readonly string LogFile = Path.Combine(Root, "elroro.log");
+
+    public static void Ensure()
+    {
+        Directory.CreateDirectory(WebViewProfile);
+        Directory.CreateDirectory(UpdatesFolder);
+    }
+}
+
+internal static class CrashLogger
+{
+    private static readonly object Gate = new();
+
+    public static void Info(string category, string message) => Write("INFO", category, message);
+
+    public static void Warning(string category, string message) => Write("WARNING", category, message);
+
+    public static void Exception(string category, Exception exception) => Write("ERROR", category, exception.ToString());
+
+    private static void Write(string level, string category, string message)
+    {
+        try
+        {
+            lock (Gate)
+            {
+                AppPaths.Ensure();
+                File.AppendAllText(AppPaths.LogFile, $"{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss.fff zzz} [{level}] {category}: {message}{Environment.NewLine}");
+            }
+        }
+        catch
+        {
+            // Logging runs inside catch blocks, so it must never throw.
+        }
+    }
+}
+
+internal sealed class AppState
+{
+    public string LastTrustedUrl { get; set; } = "";
+    public string SchoolName { get; set; } = "";
+}
+
+internal static class AppStateStore
+{
+    // The same prefixes as looksLikePageTitle in MainWindow's school-name page script.
+    private static readonly string[] PageTitlePrefixes =
+    [
+        "لوحة ", "إدارة ", "اعدادات ", "إعدادات ", "الإعدادات ",
+        "مالية ", "شئون ", "شؤون ", "قائمة ", "أرشيف ", "الحسابات ",
+        "dashboard", "student affairs", "school finance", "general ledger",
+        "online education", "academic settings",
+    ];
+
+    public static AppState Load()
+    {
+        try
+        {
+            return File.Exists(AppPaths.StateFile)
+                ? JsonSerializer.Deserialize<AppState>(File.ReadAllText(AppPaths.StateFile)) ?? new AppState()
+                : new AppState();
+        }
+        catch
+        {
+            return new AppState();
+        }
+    }
+
+    public static void SaveLastUrl(string url) => Update(state => state.LastTrustedUrl = url);
+
+    public static void ClearLastUrl() => Update(state => state.LastTrustedUrl = "");
+
+    public static void SaveSchoolName(string name) => Update(state => state.SchoolName = name);
+
+    public static bool LooksLikePageTitle(string? value)
+    {
+        var normalized = string.Join(" ", (value ?? "").Split(Array.Empty<char>(), StringSplitOptions.RemoveEmptyEntries)).ToLowerInvariant();
+        return PageTitlePrefixes.Any(prefix => normalized.StartsWith(prefix, StringComparison.Ordinal));
+    }
+
+    private static void Update(Action<AppState> change)
+    {
+        try
+        {
+            var state = Load();
+            change(state);
+            AppPaths.Ensure();
+            var temporary = AppPaths.StateFile + ".tmp";
+            File.WriteAllText(temporary, JsonSerializer.Serialize(state));
+            File.Move(temporary, AppPaths.StateFile, overwrite: true);
+        }
+        catch (Exception exception)
+        {
+            CrashLogger.Warning("AppState", "State could not be saved: " + exception.Message);
+        }
+    }
+}
+
+/// <summary>
+/// Keeps the portal's cookies, session cookies included, across restarts; WebView2 itself drops
+/// session cookies at exit.
+/// </summary>
+internal static class CookieVault
+{
+    private sealed record SavedCookie(
+        string Name,
+        string Value,
+        string Domain,
+        string Path,
+        DateTime Expires,
+        bool IsSession,
+        bool IsSecure,
+        bool IsHttpOnly,
+        CoreWebView2CookieSameSiteKind SameSite);
+
+    public static async Task SaveForUriAsync(CoreWebView2 core, string url)
+    {
+        try
+        {
+            var cookies = await core.CookieManager.GetCookiesAsync(url);
+            var saved = cookies
+                .Where(cookie => ElroroUrlPolicy.IsTrustedHost(cookie.Domain.TrimStart('.')))
+                .Select(cookie => new SavedCookie(cookie.Name, cookie.Value, cookie.Domain, cookie.Path, cookie.Expires,
+                    cookie.IsSession, cookie.IsSecure, cookie.IsHttpOnly, cookie.SameSite))
+                .ToArray();
+            var protectedBytes = ProtectedData.Protect(JsonSerializer.SerializeToUtf8Bytes(saved), null, DataProtectionScope.CurrentUser);
+
+            AppPaths.Ensure();
+            var temporary = AppPaths.CookieVaultFile + ".tmp";
+            await File.WriteAllBytesAsync(temporary, protectedBytes);
+            File.Move(temporary, AppPaths.CookieVaultFile, overwrite: true);
+        }
+        catch (Exception exception)
+        {
+            CrashLogger.Warning("CookieVault", "Cookies could not be saved: " + exception.Message);
+        }
+    }
+
+    public static async Task RestoreAsync(CoreWebView2 core)
+    {
+        try
+        {
+            if (!File.Exists(AppPaths.CookieVaultFile))
+                return;
+
+            var json = ProtectedData.Unprotect(await File.ReadAllBytesAsync(AppPaths.CookieVaultFile), null, DataProtectionScope.CurrentUser);
+            foreach (var saved in JsonSerializer.Deserialize<SavedCookie[]>(json) ?? [])
+            {
+                if (!ElroroUrlPolicy.IsTrustedHost(saved.Domain.TrimStart('.'))
+                    || (!saved.IsSession && saved.Expires.ToUniversalTime() <= DateTime.UtcNow))
+                    continue;
+
+                var cookie = core.CookieManager.CreateCookie(saved.Name, saved.Value, saved.Domain, saved.Path);
+                if (!saved.IsSession)
+                    cookie.Expires = saved.Expires;
+                cookie.IsSecure = saved.IsSecure;
+                cookie.IsHttpOnly = saved.IsHttpOnly;
+                cookie.SameSite = saved.SameSite;
+                core.CookieManager.AddOrUpdateCookie(cookie);
+            }
+        }
+        catch (Exception exception)
+        {
+            CrashLogger.Warning("CookieVault", "Saved cookies could not be restored: " + exception.Message);
+            Clear();
+        }
+    }
+
+    public static void Clear()
+    {
+        try
+        {
+            File.Delete(AppPaths.CookieVaultFile);
+        }
+        catch
+        {
+            // Cookie cleanup is best-effort and must not interrupt logout.
+        }
+    }
+}
+
+internal static class ConnectivityService
+{
+    private static readonly HttpClient Client = new()
+    {
+        Timeout = TimeSpan.FromSeconds(8),
+    };
+
+    public static async Task<bool> CanReachElroroAsync(CancellationToken cancellationToken)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Head, ElroroUrlPolicy.HomeUrl);
+        request.Headers.UserAgent.ParseAdd($"JalsaZaWindows/{AppInfo.ProductVersion}");
+        try
+        {
+            // Any HTTP answer, whatever its status, means the server was reached.
+            using var response = await Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+            return true;
+        }
+        catch (HttpRequestException)
+        {
+            return false;
+        }
+        catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
+        {
+            // The client's own timeout; the caller's cancellation still throws.
+            return false;
+        }
+    }
+}
+
+internal static class UpdateService
+{
+    public const string ManifestUrl = "https://elroro.net/downloads/windows/update.json";
+
+    private static readonly HttpClient Client = new()
+    {
+        Timeout = TimeSpan.FromMinutes(10),
+    };
+
+    public static async Task<UpdateInfo?> CheckAsync(CancellationToken cancellationToken)
+    {
+        using var request = new HttpRequestMessage(HttpMethod.Get, ManifestUrl);
+        request.Headers.UserAgent.ParseAdd($"JalsaZaWindows/{AppInfo.ProductVersion}");
+        using var response = await Client.SendAsync(request, cancellationToken);
+        response.EnsureSuccessStatusCode();
+        var json = await response.Content.ReadAsStringAsync(cancellationToken);
+        return ToUpdateInfo(JsonSerializer.Deserialize<UpdateManifest>(json));
+    }
+
+    internal static UpdateInfo? ToUpdateInfo(UpdateManifest? manifest)
+    {
+        // Only a newer version, downloaded over https from elroro.net and pinned to a well-formed
+        // SHA-256, is offered.
+        if (manifest is null
+            || !Version.TryParse(manifest.Version, out var version)
+            || version <= Version.Parse(AppInfo.ProductVersion)
+            || !Uri.TryCreate(manifest.DownloadUrl, UriKind.Absolute, out var downloadUri)
+            || !ElroroUrlPolicy.IsTrusted(downloadUri)
+            || manifest.Sha256.Length != 64
+            || !manifest.Sha256.All(Uri.IsHexDigit))
+            return null;
+
+        return new UpdateInfo(version, downloadUri, manifest.Sha256, manifest.ReleaseNotes, manifest.Mandatory);
+    }
+
+    public static async Task<string> DownloadInstallerAsync(UpdateInfo update, IProgress<double> progress, CancellationToken cancellationToken)
+    {
+        AppPaths.Ensure();
+        var name = string.Concat(Path.GetFileName(update.DownloadUri.LocalPath)
+            .Select(character => Path.GetInvalidFileNameChars().Contains(character) ? '_' : character));
+        var path = Path.Combine(AppPaths.UpdatesFolder, string.IsNullOrWhiteSpace(name) ? "ELRORO-setup.exe" : name);
+
+        using var request = new HttpRequestMessage(HttpMethod.Get, update.DownloadUri);
+        request.Headers.UserAgent.ParseAdd($"JalsaZaWindows/{AppInfo.ProductVersion}");
+        using var response = await Client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, cancellationToken);
+        response.EnsureSuccessStatusCode();
+        var length = response.Content.Headers.ContentLength;
+
+        await using (var source = await response.Content.ReadAsStreamAsync(cancellationToken))
+        await using (var target = File.Create(path))
+        {
+            var buffer = new byte[81920];
+            long received = 0;
+            int read;
+            while ((read = await source.ReadAsync(buffer, cancellationToken)) > 0)
+            {
+                await target.WriteAsync(buffer.AsMemory(0, read), cancellationToken);
+                received += read;
+                if (length > 0)
+                    progress.Report((double)received / length.Value);
+            }
+        }
+
+        VerifySha256(path, update.Sha256);
+        return path;
+    }
+
+    internal static void VerifySha256(string path, string expectedSha256)
+    {
+        string actual;
+        using (var stream = File.OpenRead(path))
+            actual = Convert.ToHexStringLower(SHA256.HashData(stream));
+
+        if (string.Equals(actual, expectedSha256, StringComparison.OrdinalIgnoreCase))
+            return;
+
+        File.Delete(path);
+        throw new InvalidDataException("The downloaded update is damaged or was changed on its way, so it was deleted and not installed.");
+    }
+
+    public static void LaunchInstaller(string path)
+    {
+        Process.Start(new ProcessStartInfo(path) { UseShellExecute = true });
+    }
+}
 }

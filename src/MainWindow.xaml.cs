@@ -280,6 +280,7 @@ public partial class MainWindow : Window
                 // On explicit sign-out, the saved URL, cookies, name, logo and cached logo source
                 // are all reset, so the next school starts with the default identity.
                 AppStateStore.ClearLastUrl();
+                AppStateStore.SaveSchoolName("");
                 CookieVault.Clear();
                 ApplySchoolName("ELRORO");
                 SchoolBrandingStore.ClearSavedLogo();
