@@ -29,6 +29,7 @@ public partial class MainWindow : Window
     private bool _connectivityCheckRunning;
     private bool _offlineMode;
     private bool _updateInstalling;
+    private bool _closeAfterCookieSave;
     private string _lastDetectedLogoSource = "";
 
     private UpdateInfo? _availableUpdate;
@@ -1484,6 +1485,8 @@ public partial class MainWindow : Window
 
     private async void Window_Closing(object? sender, CancelEventArgs e)
     {
+        if (_closeAfterCookieSave) return;
+
         // The timer is stopped and pending work cancelled before cookies are saved, so no probe or
         // update continues during close.
         _connectivityTimer.Stop();
@@ -1495,6 +1498,8 @@ public partial class MainWindow : Window
             if (Browser.CoreWebView2 is not null &&
                 ElroroUrlPolicy.IsTrusted(current))
             {
+                // The close is held until the save ends, then runs again.
+                e.Cancel = true;
                 await CookieVault.SaveForUriAsync(Browser.CoreWebView2, current);
             }
         }
@@ -1506,6 +1511,11 @@ public partial class MainWindow : Window
         {
             _backgroundCts?.Dispose();
             _backgroundCts = null;
+            if (e.Cancel)
+            {
+                _closeAfterCookieSave = true;
+                _ = Dispatcher.InvokeAsync(Close);
+            }
         }
     }
 }
