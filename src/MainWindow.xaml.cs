@@ -19,7 +19,7 @@ public partial class MainWindow : Window
     private WindowStyle _savedWindowStyle;
     private ResizeMode _savedResizeMode;
     private Rect _savedBounds;
-    private string _startupUrl = "https://elroro.net/auth/school_login.php";
+    private string _startupUrl = ElroroUrlPolicy.HomeUrl;
     private readonly System.Windows.Threading.DispatcherTimer _connectivityTimer =
         new() { Interval = TimeSpan.FromSeconds(30) };
 
@@ -57,7 +57,7 @@ public partial class MainWindow : Window
     {
         AppPaths.Ensure();
         // Any untrusted start URL is replaced by the login page before anything loads.
-        _startupUrl = ElroroUrlPolicy.IsTrusted(startUrl) ? startUrl : "https://elroro.net/auth/school_login.php";
+        _startupUrl = ElroroUrlPolicy.IsTrusted(startUrl) ? startUrl : ElroroUrlPolicy.HomeUrl;
 
         var environment = await CoreWebView2Environment.CreateAsync(
             userDataFolder: AppPaths.WebViewProfile);
@@ -1173,7 +1173,7 @@ public partial class MainWindow : Window
     {
         // Any untrusted or null URL silently becomes the login page.
         if (!ElroroUrlPolicy.IsTrusted(url))
-            url = "https://elroro.net/auth/school_login.php";
+            url = ElroroUrlPolicy.HomeUrl;
 
         Browser.CoreWebView2.Navigate(url);
     }
@@ -1378,7 +1378,7 @@ public partial class MainWindow : Window
 
     private void HomeButton_Click(object sender, RoutedEventArgs e)
     {
-        Navigate("https://elroro.net/auth/school_login.php");
+        Navigate(ElroroUrlPolicy.HomeUrl);
     }
 
     private void PrintButton_Click(object sender, RoutedEventArgs e)
