@@ -23,7 +23,7 @@ public partial class MainWindow : Window
     private readonly System.Windows.Threading.DispatcherTimer _connectivityTimer =
         new() { Interval = TimeSpan.FromSeconds(30) };
 
-    private System.Threading.Tasks.TaskCompletionSource<bool>? _initialNavigationTcs;
+    private TaskCompletionSource<bool>? _initialNavigationTcs;
 
     private System.Threading.CancellationTokenSource? _backgroundCts;
     private bool _connectivityCheckRunning;
@@ -70,8 +70,8 @@ public partial class MainWindow : Window
 
         // RunContinuationsAsynchronously stops TrySetResult inside Core_NavigationCompleted from
         // running the rest of InitializeAsync inline within that event handler.
-        _initialNavigationTcs = new System.Threading.Tasks.TaskCompletionSource<bool>(
-            System.Threading.Tasks.TaskCreationOptions.RunContinuationsAsynchronously);
+        _initialNavigationTcs = new TaskCompletionSource<bool>(
+            TaskCreationOptions.RunContinuationsAsynchronously);
         Navigate(_startupUrl);
 
         // Startup continues when the initial school navigation is slow; the
@@ -820,12 +820,9 @@ public partial class MainWindow : Window
             // user's Downloads folder.
             var suggested = System.IO.Path.GetFileName(e.ResultFilePath);
             if (string.IsNullOrWhiteSpace(suggested))
-            {
-                var uri = Uri.TryCreate(e.DownloadOperation.Uri, UriKind.Absolute, out var parsed)
+                suggested = Uri.TryCreate(e.DownloadOperation.Uri, UriKind.Absolute, out var parsed)
                     ? System.IO.Path.GetFileName(parsed.LocalPath)
                     : "ELRORO-download";
-                suggested = uri;
-            }
 
             if (string.IsNullOrWhiteSpace(suggested))
                 suggested = "ELRORO-download";
@@ -902,8 +899,6 @@ public partial class MainWindow : Window
             ShowError(
                 "Browser recovery required",
                 "WebView2 encountered a rendering problem. Select Try Again.");
-
-            await Task.CompletedTask;
         });
     }
 
