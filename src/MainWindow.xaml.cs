@@ -437,7 +437,6 @@ public partial class MainWindow : Window
         return (isGeneric(v) || looksLikePageTitle(v)) ? '' : v;
     };
 
-    // ELRORO SCHOOL IDENTITY FIX V1.0.0
     // The currently loaded authenticated page is authoritative.
     // Never allow an old tenant name from browser storage to win.
     const directCandidates = [];
